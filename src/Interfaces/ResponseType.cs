@@ -1,0 +1,16 @@
+namespace Pegasus.HMRCRestInterfaces
+{
+    public enum ResponseType
+    {
+        Unknown,
+        Ok,
+        NeedsAuthorisation,
+        AuthenticationError,
+        InvalidRequest,
+        NotFound,
+        Dormant,
+        Rejected,
+        Server,
+        ExternalError
+    }
+}
