@@ -51,7 +51,8 @@ namespace Pegasus.HMRCRest
         {
             string authorizationEndpoint = $"{Utils.GetBaseUri(_apiControl)}{CommonConstants.AuthorizeAddressPart}";
             string scope = (usage == CommonConstants.UsageForMtdVat) ? Uri.EscapeDataString("read:vat write:vat") : null;
-            string redirect = Uri.EscapeDataString(CommonConstants.RedirectForAzure);
+            string azureBase = _apiControl.GetOverride("BaseForAzure");
+            string redirect = Uri.EscapeDataString(azureBase == null ? CommonConstants.RedirectForAzure : azureBase + "/setcode");
             string client_id = Uri.EscapeDataString(new ContentGenerator(_apiControl).GetClientId());
             string sandbox = "test=" + (Utils.UsingSandboxService(_apiControl) ? "1" : "0");
             string appletter = Utils.GetAppLetter(_apiControl);

@@ -16,7 +16,7 @@ namespace Pegasus.HMRCRest
             _hostLogging = hostLogging;
 
             Utils.EnableBestTlsLevel();
-            _httpClient = new HttpClient { BaseAddress = new System.Uri(CommonConstants.BaseForAzure) };
+            _httpClient = new HttpClient { BaseAddress = new System.Uri(apiControl.GetOverride("BaseForAzure") ?? CommonConstants.BaseForAzure) };
             _apiControl = apiControl;
         }
 

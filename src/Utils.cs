@@ -24,6 +24,9 @@ namespace Pegasus.HMRCRest
 
         internal static string GetBaseUri(IApiControl apiControl)
         {
+            // A BaseAddress override, such as a stand-in server, replaces HMRC's addresses.
+            var baseAddress = apiControl.GetOverride("BaseAddress");
+            if (baseAddress != null) { return baseAddress; }
             // Any Live value other than a recognised true word, including a missing one, selects
             // the sandbox host.
             if (!UsingLiveService(apiControl)) { return "https://test-api.service.hmrc.gov.uk/"; }

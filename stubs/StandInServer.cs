@@ -1,0 +1,13 @@
+// Builds the stand-in server: HMRC's sign-in and the token relay (SignIn) on one address.
+namespace StandIn;
+
+public static class StandInServer
+{
+    public static WebApplication Create(string[] args)
+    {
+        var app = WebApplication.CreateBuilder(args).Build();
+        var signIn = new SignIn();
+        signIn.Map(app);
+        return app;
+    }
+}
