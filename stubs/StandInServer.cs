@@ -1,4 +1,5 @@
-// Builds the stand-in server: HMRC's sign-in and the token relay (SignIn) on one address.
+// Builds the stand-in server: HMRC's sign-in and the token relay (SignIn) and HMRC's VAT API
+// (VatApi) on one address.
 namespace StandIn;
 
 public static class StandInServer
@@ -8,6 +9,7 @@ public static class StandInServer
         var app = WebApplication.CreateBuilder(args).Build();
         var signIn = new SignIn();
         signIn.Map(app);
+        new VatApi(signIn, app.Configuration["payments"]).Map(app);
         return app;
     }
 }
