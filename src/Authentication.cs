@@ -95,12 +95,16 @@ namespace Pegasus.HMRCRest
         {
             bool isForSandbox = Utils.UsingSandboxService(_apiControl);
             var oldToken = _hostStorage.GetToken(identity, usage, isForSandbox);
+            if (oldToken == null)
+            {
+                return new Result() { Success = false, ResponseCode = (int)HttpStatusCode.Unauthorized, ResponseType = ResponseType.NeedsAuthorisation, Message = CommonConstants.NeedsAuthorisationJson };
+            }
             string sandbox = "test=" + (isForSandbox ? "1" : "0");
             string appletter = Utils.GetAppLetter(_apiControl);
             var azureCaller = new AzureCaller(_hostLogging, _apiControl);
 
             string endpoint = $"/refreshtoken?refresh={oldToken.RefreshToken}&&product={appletter}&{sandbox}";
-            string response = azureCaller.DoHttpGet(endpoint).Result ?? "Unable to refresh token(A)";
+            string response = await azureCaller.DoHttpGet(endpoint).ConfigureAwait(false) ?? "Unable to refresh token(A)";
 
             // accessToken | refreshToken | expiresIn | tokenType
             if (response.Contains("||||"))

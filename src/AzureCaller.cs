@@ -27,11 +27,12 @@ namespace Pegasus.HMRCRest
             try
             {
                 SetHttpClientHeaders();
-                result = (await ProcessHttpGetAsync(uri)).Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                result = (await ProcessHttpGetAsync(uri).ConfigureAwait(false)).Content.ReadAsStringAsync().GetAwaiter().GetResult();
                 _hostLogging?.LogInfo("Azure", (result != null && result.Contains("||||")) ? "Token data received" : result);
             }
-            catch 
+            catch (System.Exception ex)
             {
+                _hostLogging?.LogError("Azure", "HttpGet failed", ex.Message);
             }
 
             return result;
@@ -49,7 +50,7 @@ namespace Pegasus.HMRCRest
 
         private async Task<HttpResponseMessage> ProcessHttpGetAsync(string requestUri)
         {
-            var response = await _httpClient.GetAsync(requestUri);
+            var response = await _httpClient.GetAsync(requestUri).ConfigureAwait(false);
 
             if (!response.IsSuccessStatusCode)
             {

@@ -53,9 +53,9 @@ namespace Pegasus.HMRCRest
             }
             catch (AggregateException agEx)
             {
-                // Any inner exception that is not an HMRCRestException reaches the formatter as
-                // null.
-                return FormatExceptionToIResult(agEx.InnerExceptions[0] as HMRCRestException);
+                // Any inner exception that is not an HMRCRestException reaches the formatter with
+                // its message.
+                return FormatExceptionToIResult(agEx.InnerExceptions[0] as HMRCRestException ?? new HMRCRestException(agEx.InnerExceptions[0].Message));
             }
             return returned;
         }
@@ -75,6 +75,10 @@ namespace Pegasus.HMRCRest
             catch (HMRCRestException rex)
             {
                 return FormatExceptionToIResult(rex);
+            }
+            catch (AggregateException agEx)
+            {
+                return FormatExceptionToIResult(agEx.InnerExceptions[0] as HMRCRestException ?? new HMRCRestException(agEx.InnerExceptions[0].Message));
             }
             return returned;
         }
@@ -173,9 +177,10 @@ namespace Pegasus.HMRCRest
 
         private IResult FormatExceptionToIResult(HMRCRestException ex)
         {
-            // Expects the exception message to be JSON in either the {error, error_description} or
-            // {code, message} shape.
-            var jsonError = JsonConvert.DeserializeObject<JsonError>(ex.Message);
+            // Reads the exception message as JSON in either the {error, error_description} or
+            // {code, message} shape; a message that is not JSON, such as an HTML page, gives none.
+            JsonError jsonError = null;
+            try { jsonError = JsonConvert.DeserializeObject<JsonError>(ex.Message); } catch (JsonException) { }
             return new Result
             {
                 ResponseCode = ex.ResponseCode,
@@ -199,10 +204,10 @@ namespace Pegasus.HMRCRest
                     return ResponseType.NeedsAuthorisation;
                 case 403:
                 case 405:
-                    // A 403 or 405 without a JSON body counts as needing authorisation; only a
-                    // body with an error other than CLIENT_OR_AGENT_NOT_AUTHORISED counts as
+                    // A 403 or 405 without a JSON error code counts as needing authorisation; only
+                    // a body with an error other than CLIENT_OR_AGENT_NOT_AUTHORISED counts as
                     // rejected.
-                    if (jsonError == null) { return ResponseType.NeedsAuthorisation; }
+                    if (jsonError?.Error == null) { return ResponseType.NeedsAuthorisation; }
                     if (jsonError.Error.ToUpperInvariant() == "CLIENT_OR_AGENT_NOT_AUTHORISED")
                         return ResponseType.NeedsAuthorisation;
                     return ResponseType.Rejected;

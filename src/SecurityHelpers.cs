@@ -28,7 +28,7 @@ namespace Pegasus.HMRCRest
             if (token.NeedsRefresh && !token.NeedsReauthentication)
             {
                 var auth = new Authentication(hostStorage, hostLogging, apiControl);
-                var refreshIt = auth.RefreshToken(identity, "MtdVat");
+                var refreshIt = auth.RefreshToken(identity, usage);
                 if (refreshIt.ResponseType != ResponseType.Ok)
                 {
                     throw new HMRCRestException(refreshIt.Message)
@@ -39,7 +39,7 @@ namespace Pegasus.HMRCRest
                     };
                 }
                 // The token is reloaded so the fresh access token stored by the refresh is used.
-                token = hostStorage.GetToken(identity, "MtdVat", live);
+                token = hostStorage.GetToken(identity, usage, live);
             }
             if (token.NeedsReauthentication)
             {

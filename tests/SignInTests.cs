@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Pegasus.HMRCRestInterfaces;
 using Xunit;
 
@@ -68,6 +69,39 @@ namespace Pegasus.HMRCRest.Tests
             Assert.False(result.Success);
             Assert.Equal(ResponseType.ExternalError, result.ResponseType);
             Assert.Contains("AZURE_FAILURE", result.Message);
+        }
+
+        [Fact]
+        public void RefreshTokenWithNoStoredTokenNeedsAuthorisation()
+        {
+            var result = _host.Authentication.RefreshToken("user1", "MtdVat");
+
+            Assert.False(result.Success);
+            Assert.Equal(ResponseType.NeedsAuthorisation, result.ResponseType);
+            Assert.Equal(401, result.ResponseCode);
+        }
+
+        // A UI thread that waits for the call, so nothing posted back to it runs until the call ends.
+        private class WaitingUiContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state) { }
+        }
+
+        [Fact]
+        public void RefreshTokenFromAUiThreadDoesNotHang()
+        {
+            _host.SignIn("user1");
+            IResult result = null;
+            var ui = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WaitingUiContext());
+                result = _host.Authentication.RefreshToken("user1", "MtdVat");
+            }) { IsBackground = true };
+
+            ui.Start();
+
+            Assert.True(ui.Join(TimeSpan.FromSeconds(20)));
+            Assert.Equal(ResponseType.Ok, result.ResponseType);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
 using Pegasus.HMRCRestInterfaces;
 using Xunit;
@@ -120,6 +121,36 @@ namespace Pegasus.HMRCRest.Tests
             Assert.Equal(ResponseType.NeedsAuthorisation, badVrn.ResponseType);
             Assert.Equal(400, badVrn.ResponseCode);
             Assert.Contains("VRN_INVALID", badVrn.Message);
+        }
+
+        [Fact]
+        public void PagesThatAreNotHmrcsAreFailedResults()
+        {
+            // A gateway or proxy in front of HMRC answers with pages of its own.
+            Start(new StandInHost(app => app.Use((context, next) =>
+            {
+                string path = context.Request.Path.Value;
+                if (path.EndsWith("/liabilities"))
+                {
+                    context.Response.StatusCode = 502;
+                    return context.Response.WriteAsync("<html>Bad gateway</html>");
+                }
+                if (path.EndsWith("/payments"))
+                {
+                    context.Response.StatusCode = 403;
+                    return context.Response.WriteAsync("{\"message\":\"Forbidden\"}");
+                }
+                return next(context);
+            })));
+
+            var badGateway = _vat.GetLiabilities("user1", Vrn, "2024-01-01", "2024-12-31");
+            Assert.False(badGateway.Success);
+            Assert.Equal(ResponseType.Server, badGateway.ResponseType);
+            Assert.Contains("<html>", badGateway.Message);
+
+            var forbidden = _vat.GetPayments("user1", Vrn, "2024-01-01", "2024-12-31");
+            Assert.False(forbidden.Success);
+            Assert.Equal(ResponseType.NeedsAuthorisation, forbidden.ResponseType);
         }
 
         [Fact]
