@@ -18,8 +18,7 @@ namespace Pegasus.HMRCRest
             if (_overrides.ContainsKey(name))
                 _overrides.Remove(name);
 
-            if ((0 < value?.Length)
-            &&(true))
+            if (0 < value?.Length)
                 _overrides.Add(name, value);
         }
 
