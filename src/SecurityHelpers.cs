@@ -10,10 +10,8 @@ namespace Pegasus.HMRCRest
         /// </summary>
         internal static string RetrieveAccessTokenWithAutoRefresh(string usage, string identity, IHostStorage hostStorage, IHostLogging hostLogging, IApiControl apiControl)
         {
-            // Despite its name, "live" is true for the sandbox service, and it is passed the same
-            // way in both GetToken calls.
-            var live = Utils.UsingSandboxService(apiControl);
-            IToken token = hostStorage.GetToken(identity, usage, live);
+            var forSandbox = Utils.UsingSandboxService(apiControl);
+            IToken token = hostStorage.GetToken(identity, usage, forSandbox);
             if (token == null)
             {
                 throw new HMRCRestException(CommonConstants.NeedsAuthorisationJson)
@@ -28,18 +26,18 @@ namespace Pegasus.HMRCRest
             if (token.NeedsRefresh && !token.NeedsReauthentication)
             {
                 var auth = new Authentication(hostStorage, hostLogging, apiControl);
-                var refreshIt = auth.RefreshToken(identity, usage);
-                if (refreshIt.ResponseType != ResponseType.Ok)
+                var refreshResult = auth.RefreshToken(identity, usage);
+                if (refreshResult.ResponseType != ResponseType.Ok)
                 {
-                    throw new HMRCRestException(refreshIt.Message)
+                    throw new HMRCRestException(refreshResult.Message)
                     {
-                        ResponseCode = refreshIt.ResponseCode,
-                        ResponseContent = refreshIt.Message,
+                        ResponseCode = refreshResult.ResponseCode,
+                        ResponseContent = refreshResult.Message,
                         ResponseIsLocal = true,
                     };
                 }
                 // The token is reloaded so the fresh access token stored by the refresh is used.
-                token = hostStorage.GetToken(identity, usage, live);
+                token = hostStorage.GetToken(identity, usage, forSandbox);
             }
             if (token.NeedsReauthentication)
             {
