@@ -129,8 +129,7 @@ namespace Pegasus.HMRCRest
             }
             else
             {
-                string error = response;
-                _hostLogging?.LogError("RefreshTokenAsync", "Unable to refresh token", error);
+                _hostLogging?.LogError("RefreshTokenAsync", "Unable to refresh token", response);
 
                 return new Result() { Success = false, ResponseCode = 500, ResponseType = ResponseType.ExternalError, Message = CommonConstants.AzureFailure };
             }

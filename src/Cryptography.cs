@@ -36,10 +36,8 @@ namespace Pegasus.HMRCRest
             {
                 if (encrypt)
                 {
-                    RijndaelManaged rm = new RijndaelManaged { Padding = PaddingMode.Zeros, Key = key.GetBytes(32), IV = initVec.GetBytes(16) };
-
                     // Setup the streams.
-                    using (RijndaelManaged cryptography = rm)
+                    using (RijndaelManaged cryptography = new RijndaelManaged { Padding = PaddingMode.Zeros, Key = key.GetBytes(32), IV = initVec.GetBytes(16) })
                     {
                         using (MemoryStream memStream = new MemoryStream())
                         {
@@ -62,9 +60,7 @@ namespace Pegasus.HMRCRest
                 }
                 else
                 {
-                    RijndaelManaged rm = new RijndaelManaged { Padding = PaddingMode.Zeros, Key = key.GetBytes(32), IV = initVec.GetBytes(16) };
-
-                    using (RijndaelManaged cryptography = rm)
+                    using (RijndaelManaged cryptography = new RijndaelManaged { Padding = PaddingMode.Zeros, Key = key.GetBytes(32), IV = initVec.GetBytes(16) })
                     {
                         using (MemoryStream memStream = new MemoryStream())
                         {
@@ -110,10 +106,8 @@ namespace Pegasus.HMRCRest
             {
                 if (encrypt)
                 {
-                    RijndaelManaged rm = new RijndaelManaged { Padding = PaddingMode.Zeros, Key = key.GetBytes(32), IV = initVec.GetBytes(16) };
-
                     // Setup the streams.
-                    using (RijndaelManaged cryptography = rm)
+                    using (RijndaelManaged cryptography = new RijndaelManaged { Padding = PaddingMode.Zeros, Key = key.GetBytes(32), IV = initVec.GetBytes(16) })
                     {
                         using (MemoryStream memStream = new MemoryStream())
                         {
@@ -145,9 +139,7 @@ namespace Pegasus.HMRCRest
                 }
                 else
                 {
-                    RijndaelManaged rm = new RijndaelManaged { Padding = PaddingMode.Zeros, Key = key.GetBytes(32), IV = initVec.GetBytes(16) };
-
-                    using (RijndaelManaged cryptography = rm)
+                    using (RijndaelManaged cryptography = new RijndaelManaged { Padding = PaddingMode.Zeros, Key = key.GetBytes(32), IV = initVec.GetBytes(16) })
                     {
                         using (MemoryStream memStream = new MemoryStream())
                         {
