@@ -131,7 +131,7 @@ namespace Pegasus.HMRCRest
             {
                 _hostLogging?.LogError("RefreshTokenAsync", "Unable to refresh token", response);
 
-                return new Result() { Success = false, ResponseCode = 500, ResponseType = ResponseType.ExternalError, Message = CommonConstants.AzureFailure };
+                return new Result() { Success = false, ResponseCode = (int)HttpStatusCode.InternalServerError, ResponseType = ResponseType.ExternalError, Message = CommonConstants.AzureFailure };
             }
         }
 
@@ -166,7 +166,7 @@ namespace Pegasus.HMRCRest
             }
             else
             {
-                return new Result() { Success = false, ResponseCode = 500, ResponseType = ResponseType.ExternalError, Message = "Unable to fetch token(A)" };
+                return new Result() { Success = false, ResponseCode = (int)HttpStatusCode.InternalServerError, ResponseType = ResponseType.ExternalError, Message = "Unable to fetch token(A)" };
             }
         }
 

@@ -60,7 +60,7 @@ namespace Pegasus.HMRCRest
 
         public async Task<IResult> GetObligationsAsync(string identity, string vrn, string dateFrom, string dateTo, string status)
         {
-            string apiName = "GetObligations";
+            string apiName = CommonConstants.ScenarioMtdGetObligations;
 
             _hostLogging?.LogInfo(apiName, $"Identity={identity}, VRN={vrn}, DateFrom={dateFrom}, DateTo={dateTo}, Status={status}");
 
@@ -73,7 +73,7 @@ namespace Pegasus.HMRCRest
                 return FakeResult(fake);
             }
 
-            var requestUri = $"organisations/vat/{vrn}/obligations?from={dateFrom}&to={dateTo}";
+            var requestUri = $"{CommonConstants.VatAddressPart}/{vrn}/obligations?from={dateFrom}&to={dateTo}";
             // Status is optional and is added to the query only when it is non-empty.
             requestUri += string.IsNullOrEmpty(status) ? string.Empty : $"&status={status}";
 
@@ -81,12 +81,12 @@ namespace Pegasus.HMRCRest
 
             // Dates and VRN go into the URI unencoded, so callers must pass values that are
             // already safe for a URL.
-            return await _httpCaller.DoHttpGet("MtdVat", identity, requestUri, "application/vnd.hmrc.1.0+json", apiName);
+            return await _httpCaller.DoHttpGet(CommonConstants.UsageForMtdVat, identity, requestUri, CommonConstants.MediaType10Json, apiName);
         }
 
         public async Task<IResult> SubmitReturnAsync(string identity, string vrn, string jsonContent)
         {
-            string apiName = "SubmitReturn";
+            string apiName = CommonConstants.ScenarioMtdSubmitReturn;
 
             _hostLogging?.LogInfo(apiName, $"Identity={identity}, VRN={vrn}, Json={jsonContent}");
 
@@ -97,16 +97,16 @@ namespace Pegasus.HMRCRest
                 return FakeResult(fake);
             }
 
-            var requestUri = $"organisations/vat/{vrn}/returns";
+            var requestUri = $"{CommonConstants.VatAddressPart}/{vrn}/returns";
 
             _hostLogging?.LogInfo(apiName, $"URI={requestUri}");
 
-            return await _httpCaller.DoHttpPost("MtdVat", identity, requestUri, "application/vnd.hmrc.1.0+json", apiName, jsonContent);
+            return await _httpCaller.DoHttpPost(CommonConstants.UsageForMtdVat, identity, requestUri, CommonConstants.MediaType10Json, apiName, jsonContent);
         }
 
         public async Task<IResult> GetReturnAsync(string identity, string vrn, string periodKey)
         {
-            string apiName = "GetReturn";
+            string apiName = CommonConstants.ScenarioMtdGetReturn;
 
             _hostLogging?.LogInfo(apiName, $"Identity={identity}, VRN={vrn}, PeriodKey={periodKey}");
 
@@ -121,17 +121,17 @@ namespace Pegasus.HMRCRest
             // that would otherwise break the path.
             var encodedPeriodKey = HttpUtility.UrlEncode(periodKey, System.Text.Encoding.ASCII);
 
-            var requestUri = $"organisations/vat/{vrn}/returns/{encodedPeriodKey}";
+            var requestUri = $"{CommonConstants.VatAddressPart}/{vrn}/returns/{encodedPeriodKey}";
 
             _hostLogging?.LogInfo(apiName, $"URI={requestUri}");
 
-            return await _httpCaller.DoHttpGet("MtdVat", identity, requestUri, "application/vnd.hmrc.1.0+json", apiName);
+            return await _httpCaller.DoHttpGet(CommonConstants.UsageForMtdVat, identity, requestUri, CommonConstants.MediaType10Json, apiName);
 
         }
 
         public async Task<IResult> GetLiabilitiesAsync(string identity, string vrn, string dateFrom, string dateTo)
         {
-            string apiName = "GetLiabilities";
+            string apiName = CommonConstants.ScenarioMtdGetLiabilities;
 
             _hostLogging?.LogInfo(apiName, $"Identity={identity}, VRN={vrn}, DateFrom={dateFrom}, DateTo={dateTo}");
 
@@ -142,16 +142,16 @@ namespace Pegasus.HMRCRest
                 return FakeResult(fake);
             }
 
-            var requestUri = $"organisations/vat/{vrn}/liabilities?from={dateFrom}&to={dateTo}";
+            var requestUri = $"{CommonConstants.VatAddressPart}/{vrn}/liabilities?from={dateFrom}&to={dateTo}";
 
             _hostLogging?.LogInfo(apiName, $"URI={requestUri}");
 
-            return await _httpCaller.DoHttpGet("MtdVat", identity, requestUri, "application/vnd.hmrc.1.0+json", apiName);
+            return await _httpCaller.DoHttpGet(CommonConstants.UsageForMtdVat, identity, requestUri, CommonConstants.MediaType10Json, apiName);
         }
 
         public async Task<IResult> GetPaymentsAsync(string identity, string vrn, string dateFrom, string dateTo)
         {
-            string apiName = "GetPayments";
+            string apiName = CommonConstants.ScenarioMtdGetPayments;
 
             _hostLogging?.LogInfo(apiName, $"Identity={identity}, VRN={vrn}, DateFrom={dateFrom}, DateTo={dateTo}");
 
@@ -162,11 +162,11 @@ namespace Pegasus.HMRCRest
                 return FakeResult(fake);
             }
 
-            var requestUri = $"organisations/vat/{vrn}/payments?from={dateFrom}&to={dateTo}";
+            var requestUri = $"{CommonConstants.VatAddressPart}/{vrn}/payments?from={dateFrom}&to={dateTo}";
 
             _hostLogging?.LogInfo(apiName, $"URI={requestUri}");
 
-            return await _httpCaller.DoHttpGet("MtdVat", identity, requestUri, "application/vnd.hmrc.1.0+json", apiName);
+            return await _httpCaller.DoHttpGet(CommonConstants.UsageForMtdVat, identity, requestUri, CommonConstants.MediaType10Json, apiName);
         }
 
         /// <summary>

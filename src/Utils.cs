@@ -29,8 +29,8 @@ namespace Pegasus.HMRCRest
             if (baseAddress != null) { return baseAddress; }
             // Any Live value other than a recognised true word, including a missing one, selects
             // the sandbox host.
-            if (!UsingLiveService(apiControl)) { return "https://test-api.service.hmrc.gov.uk/"; }
-            return "https://api.service.hmrc.gov.uk/";
+            if (!UsingLiveService(apiControl)) { return CommonConstants.SandboxBaseAddress; }
+            return CommonConstants.LiveBaseAddress;
         }
 
         internal static bool UsingLiveService(IApiControl apiControl)
@@ -61,7 +61,7 @@ namespace Pegasus.HMRCRest
         {
             // ORs TLS 1.2 in so protocols that are already enabled stay on; this setting applies
             // to the whole process.
-            ServicePointManager.SecurityProtocol = ServicePointManager.SecurityProtocol | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = ServicePointManager.SecurityProtocol | CommonConstants.AutoAllowTlsLevel;
         }
     }
 }
