@@ -47,10 +47,10 @@ namespace Pegasus.HMRCRest
                                 bool doCompress = source.Length >= CompressionThreshold;
 
                                 // Get the source as a byte array depending on whether we are compressing source, or not
-                                byte[] cipherBytes = doCompress ? source.ToCompressedByteArray() : Encoding.UTF8.GetBytes(source);
+                                byte[] sourceBytes = doCompress ? source.ToCompressedByteArray() : Encoding.UTF8.GetBytes(source);
 
                                 // Encrypt it all
-                                encStream.Write(cipherBytes, 0, cipherBytes.Length);
+                                encStream.Write(sourceBytes, 0, sourceBytes.Length);
                                 encStream.FlushFinalBlock();
 
                                 return (doCompress ? CompressedDataPrefix : NonCompressedDataPrefix) + Convert.ToBase64String(memStream.GetBuffer(), 0, (int)memStream.Length);
